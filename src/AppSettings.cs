@@ -1,0 +1,65 @@
+using System.IO;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace HotelTvProvisioner;
+
+/// <summary>
+/// Machine-wide settings (not per-TV). Survives restarts of the installer.
+/// Stored at %LOCALAPPDATA%\HotelTvProvisioner\settings.json.
+/// </summary>
+public sealed class AppSettings
+{
+    private static readonly string SettingsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "HotelTvProvisioner", "settings.json");
+
+    [JsonPropertyName("customerId")] public string CustomerId { get; set; } = "";
+    [JsonPropertyName("customerName")] public string CustomerName { get; set; } = "";
+    [JsonPropertyName("wifiSsid")] public string WifiSsid { get; set; } = "";
+    [JsonPropertyName("wifiPassword")] public string WifiPassword { get; set; } = "";
+    [JsonPropertyName("googleEmail")] public string GoogleEmail { get; set; } = "";
+    [JsonPropertyName("googlePassword")] public string GooglePassword { get; set; } = "";
+    /// <summary>True = "No WiFi here" checkbox was on last time. New TVs on the
+    /// same ship start with WiFi skipped so the tech doesn't re-tick it every TV.</summary>
+    [JsonPropertyName("skipWifiByDefault")] public bool SkipWifiByDefault { get; set; } = false;
+
+    /// <summary>
+    /// Never throws: a missing file, bad JSON or a literal null all give a fresh default instance.
+    /// </summary>
+    public static AppSettings Load()
+    {
+        try
+        {
+            if (!File.Exists(SettingsPath)) return new AppSettings();
+            var json = File.ReadAllText(SettingsPath);
+            return JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
+        }
+        catch (Exception ex)
+        {
+            AppLog.Write("SETTINGS", $"Load failed (using defaults): {ex.Message}");
+            return new AppSettings();
+        }
+    }
+
+    /// <summary>
+    /// Failures are logged and swallowed, so a settings write never interrupts a provision.
+    /// </summary>
+    public void Save()
+    {
+        try
+        {
+            // The folder may not exist yet on the first save, and WriteAllText does not create it.
+            Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+            var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
+            // Overwrites the whole file, including the WiFi and Google passwords, as plain
+            // indented JSON.
+            File.WriteAllText(SettingsPath, json);
+            AppLog.Write("SETTINGS", $"Saved customer={CustomerId} ({CustomerName})");
+        }
+        catch (Exception ex)
+        {
+            AppLog.Write("SETTINGS", $"Save failed: {ex.Message}");
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace HotelTvProvisioner.Steps;
+
+public partial class WelcomeStep : UserControl
+{
+    /// <summary>
+    /// First step; there is nothing before it, so back is hidden.
+    /// </summary>
+    private readonly Action _next;
+    public WelcomeStep(Action next)
+    {
+        InitializeComponent();
+        _next = next;
+        Layout.BackVisible = Visibility.Collapsed;
+    }
+    private void Layout_Next(object sender, RoutedEventArgs e) => _next();
+}
