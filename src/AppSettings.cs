@@ -25,6 +25,19 @@ public sealed class AppSettings
     [JsonPropertyName("skipWifiByDefault")] public bool SkipWifiByDefault { get; set; } = false;
 
     /// <summary>
+    /// A server URL as the installer should call it. With HOTELTV_SERVER_URL set (e.g.
+    /// http://127.0.0.1:5080) its scheme, host and port replace the URL's, path and query kept;
+    /// unset or empty, the URL is returned as written. Read at each call.
+    /// </summary>
+    public static string ServerUrl(string url)
+    {
+        var server = Environment.GetEnvironmentVariable("HOTELTV_SERVER_URL");
+        if (string.IsNullOrWhiteSpace(server)) return url;
+        var path = url.IndexOf('/', url.IndexOf("://", StringComparison.Ordinal) + 3);
+        return server.TrimEnd('/') + (path < 0 ? "" : url[path..]);
+    }
+
+    /// <summary>
     /// Never throws: a missing file, bad JSON or a literal null all give a fresh default instance.
     /// </summary>
     public static AppSettings Load()

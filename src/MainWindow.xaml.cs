@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         try
         {
             using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-            var json = await http.GetStringAsync("https://updates.harbourline.example/installer-version");
+            var json = await http.GetStringAsync(AppSettings.ServerUrl("https://updates.harbourline.example/installer-version"));
             using var doc = System.Text.Json.JsonDocument.Parse(json);
             var latest = doc.RootElement.GetProperty("version").GetString() ?? "";
             var url = doc.RootElement.TryGetProperty("url", out var u) ? u.GetString() : null;
@@ -154,7 +154,6 @@ public partial class MainWindow : Window
             AppLog.Write("OTA", "Pre-fetching latest APK in the background");
             await Provisioning.ApkDownloader.FetchLatestAsync(
                 new System.Progress<string>(s => AppLog.Write("OTA", "prefetch: " + s)),
-                httpClient: null,
                 ct: System.Threading.CancellationToken.None);
             AppLog.Write("OTA", "Pre-fetch complete");
         }

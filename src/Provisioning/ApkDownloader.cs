@@ -13,7 +13,7 @@ namespace HotelTvProvisioner.Provisioning;
 /// </summary>
 public static class ApkDownloader
 {
-    private static readonly string VersionUrl = "https://hoteltv.quariren.co.za/version";
+    private static string VersionUrl => AppSettings.ServerUrl("https://hoteltv.quariren.co.za/version");
     private static readonly SemaphoreSlim _fetchGate = new(1, 1);
     private static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(60);
 

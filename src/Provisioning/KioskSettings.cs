@@ -29,7 +29,7 @@ public static class CustomerApi
         http.DefaultRequestHeaders.Add("User-Agent", "HotelTvProvisioner/1.0");
 
         // The id is escaped, so slashes or spaces in it stay inside one path segment.
-        var url = $"{BaseUrl}/api/customers/{Uri.EscapeDataString(customerId)}/public";
+        var url = AppSettings.ServerUrl($"{BaseUrl}/api/customers/{Uri.EscapeDataString(customerId)}/public");
         AppLog.Write("CUSTOMER", "GET " + url);
         using var resp = await http.GetAsync(url, ct);
         if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)

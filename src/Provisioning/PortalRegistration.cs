@@ -15,8 +15,8 @@ namespace HotelTvProvisioner.Provisioning;
 /// </summary>
 public static class PortalRegistration
 {
-    private const string Url = "https://portal.example/api/tv/install-register";
-    private const string LookupUrlPrefix = "https://portal.example/api/tv/registration/";
+    private static string Url => AppSettings.ServerUrl("https://portal.example/api/tv/install-register");
+    private static string LookupUrlPrefix => AppSettings.ServerUrl("https://portal.example/api/tv/registration/");
 
     public static async Task<PortalRegistrationResult> RegisterAsync(
         string hardwareId,
@@ -161,7 +161,7 @@ public static class PortalRegistration
             Timeout = TimeSpan.FromSeconds(5),
             DefaultRequestHeaders = { { "User-Agent", "HotelTvProvisioner/1.0" } },
         };
-        var url = "https://portal.example/api/tv/installer-verify/" + Uri.EscapeDataString(hardwareId);
+        var url = AppSettings.ServerUrl("https://portal.example/api/tv/installer-verify/") + Uri.EscapeDataString(hardwareId);
         // The query string is added only when an address is given; otherwise the bare check URL is
         // used.
         if (!string.IsNullOrWhiteSpace(tvIpPort)) url += "?tvIp=" + Uri.EscapeDataString(tvIpPort);
@@ -201,7 +201,7 @@ public static class PortalRegistration
         AppLog.Write("VERIFY", $"fix-hwid {wrongHwid} -> {correctHwid} (customer {customerId} room {roomNumber})");
         try
         {
-            var resp = await http.PostAsJsonAsync("https://portal.example/api/tv/installer-fix-hwid", body, ct);
+            var resp = await http.PostAsJsonAsync(AppSettings.ServerUrl("https://portal.example/api/tv/installer-fix-hwid"), body, ct);
             var payload = await resp.Content.ReadAsStringAsync(ct);
             AppLog.Write("VERIFY", $"fix-hwid HTTP {(int)resp.StatusCode}: {Trim(payload)}");
             return resp.IsSuccessStatusCode;
@@ -227,6 +227,12 @@ public static class PortalRegistration
 
     private sealed record RegisterResponse(
         [property: JsonPropertyName("customerName")] string? CustomerName);
+
+    private sealed record RegistrationLookupResponse(
+        [property: JsonPropertyName("status")]       string? Status,
+        [property: JsonPropertyName("customerId")]   string? CustomerId,
+        [property: JsonPropertyName("roomNumber")]   string? RoomNumber,
+        [property: JsonPropertyName("location")]     string? Location);
 
     /// <summary>
     /// Result of the installer-verify truth-check. <c>Connected</c>/<c>Registered</c>
@@ -254,3 +260,8 @@ public static class PortalRegistration
         [property: JsonPropertyName("connectedAlternates")]  string[]? ConnectedAlternates,
         [property: JsonPropertyName("lastSeen")]             string? LastSeen);
 }
+
+public sealed record PortalRegistrationResult(bool Ok, string Message, string? CustomerName);
+
+/// <summary>A registration the portal already holds for a hardware ID.</summary>
+public sealed record ExistingRegistration(string CustomerId, string RoomNumber, string Location);

@@ -755,7 +755,7 @@ public sealed class ProvisionScript
                     var castResult = await CastFix.RepairAsync(
                         _adb, _state.SelectedDevice.IpPort,
                         m => { s11a.Detail = m; Report(s11a); AppLog.Write("PROVISION", m); }, ct,
-                        allowActivityPress: _askOperator is not null);
+                        quick: _askOperator is not null);
                     s11a.State = castResult.State == CastFix.CastState.Enabled
                            || castResult.State == CastFix.CastState.Missing
                         ? StepState.Ok : StepState.Warn;

@@ -15,6 +15,8 @@ public sealed class ProvisionStepStatus
     public string Detail { get; set; }
 }
 
+public enum StepState { Pending, Running, Ok, Warn, Failed }
+
 public sealed class ProvisionResult
 {
     public bool Success { get; init; }

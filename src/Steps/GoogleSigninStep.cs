@@ -48,7 +48,7 @@ public partial class GoogleSigninStep : UserControl
                 AppLog.Write("GOOGLE", "ConnectAsync failed: " + ex.GetType().Name + ": " + ex.Message);
                 // The retry hint points at the verify button. It is the only control enabled here,
                 // and with no client it calls ConnectAsync again.
-                ConnText.Text = "Could not reach the TV automatically. Make sure it is powered on and back on the network, then click \"4. Check the sign-in worked\" to retry.";
+                ConnText.Text = "Could not reach the TV automatically. Make sure it is powered on and back on the network, then click \"6. Check the sign-in worked\" to retry.";
                 VerifyButton.IsEnabled = true;
             }
         };
@@ -106,7 +106,7 @@ public partial class GoogleSigninStep : UserControl
             await Task.Delay(5000);
         }
 
-        ConnText.Text = "Could not reach the TV. Make sure it is powered on and on the hotel network, then click \"4. Check the sign-in worked\" to retry the connection.";
+        ConnText.Text = "Could not reach the TV. Make sure it is powered on and on the hotel network, then click \"6. Check the sign-in worked\" to retry the connection.";
         VerifyButton.IsEnabled = true;
     }
 

@@ -48,7 +48,7 @@ public partial class InstallAppsStep : UserControl
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
             var resp = await http.GetFromJsonAsync<AppsResponse>(
-                $"https://portal.example/api/installer/apps?customerId={Uri.EscapeDataString(_state.CustomerId)}");
+                AppSettings.ServerUrl($"https://portal.example/api/installer/apps?customerId={Uri.EscapeDataString(_state.CustomerId)}"));
             // A null body or missing "apps" property gives an empty list, which renders the
             // nothing-to-install message.
             _apps = resp?.Apps ?? new();

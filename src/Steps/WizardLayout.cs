@@ -1,7 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 
-namespace HotelTvProvisioner.Steps;
+// Generic.xaml in Themes/ holds WizardLayout's default style and template.
+[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
+
+namespace HotelTvProvisioner;
 
 /// <summary>
 /// Shared frame for wizard steps: header, content and Back/Next buttons from a themed template,
