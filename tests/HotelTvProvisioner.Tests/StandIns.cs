@@ -31,8 +31,8 @@ public sealed class StandIns : IAsyncLifetime
             Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
             File.Copy(file, copy);
         }
-        // LocalApplicationData, where ApkDownloader caches, follows XDG_DATA_HOME here.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data-home"));
+        // LocalApplicationData, where ApkDownloader caches, follows XDG_DATA_HOME here (and reads as "" until it exists).
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data-home")).FullName);
         Environment.SetEnvironmentVariable("HOTELTV_TV_DIR", Path.Combine(Root, "tvs"));
         _portal = PortalServer.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning" }, DataDir);
         await _portal.StartAsync();
