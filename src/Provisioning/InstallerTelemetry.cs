@@ -41,8 +41,8 @@ public sealed class InstallerTelemetry : IAsyncDisposable
     /// <summary>Sent with the finish event.</summary>
     public void SetHardwareId(string hardwareId) => _hardwareId = hardwareId;
 
-    public Task FinishAsync(bool success, string? failureReason, IEnumerable<string> logTail)
-    {
+    /// <summary>Completes once the finish event, and every event before it, has been sent or dropped.</summary>
+    public Task FinishAsync(bool success, string? failureReason, IEnumerable<string> logTail) =>
         Send("finish", new Dictionary<string, object?>
         {
             ["success"] = success,
@@ -50,8 +50,6 @@ public sealed class InstallerTelemetry : IAsyncDisposable
             ["logTail"] = logTail.ToArray(),
             ["hardwareId"] = _hardwareId,
         });
-        lock (_gate) return _chain;
-    }
 
     public async ValueTask DisposeAsync()
     {
@@ -61,12 +59,13 @@ public sealed class InstallerTelemetry : IAsyncDisposable
         _http.Dispose();
     }
 
-    private void Send(string eventName, Dictionary<string, object?> values)
+    /// <summary>Queues one POST behind the ones before it and returns the task that ends with it.</summary>
+    private Task Send(string eventName, Dictionary<string, object?> values)
     {
         values["sessionId"] = _sessionId;
         values["customerId"] = _customerId;
         values["event"] = eventName;
-        lock (_gate) _chain = _chain.ContinueWith(_ => PostAsync(eventName, values), TaskScheduler.Default).Unwrap();
+        lock (_gate) return _chain = _chain.ContinueWith(_ => PostAsync(eventName, values), TaskScheduler.Default).Unwrap();
     }
 
     private async Task PostAsync(string eventName, Dictionary<string, object?> body)
