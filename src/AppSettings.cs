@@ -1,4 +1,6 @@
 using System.IO;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -17,9 +19,9 @@ public sealed class AppSettings
     [JsonPropertyName("customerId")] public string CustomerId { get; set; } = "";
     [JsonPropertyName("customerName")] public string CustomerName { get; set; } = "";
     [JsonPropertyName("wifiSsid")] public string WifiSsid { get; set; } = "";
-    [JsonPropertyName("wifiPassword")] public string WifiPassword { get; set; } = "";
+    [JsonPropertyName("wifiPassword"), JsonConverter(typeof(ProtectedStringConverter))] public string WifiPassword { get; set; } = "";
     [JsonPropertyName("googleEmail")] public string GoogleEmail { get; set; } = "";
-    [JsonPropertyName("googlePassword")] public string GooglePassword { get; set; } = "";
+    [JsonPropertyName("googlePassword"), JsonConverter(typeof(ProtectedStringConverter))] public string GooglePassword { get; set; } = "";
     /// <summary>True = "No WiFi here" checkbox was on last time. New TVs on the
     /// same ship start with WiFi skipped so the tech doesn't re-tick it every TV.</summary>
     [JsonPropertyName("skipWifiByDefault")] public bool SkipWifiByDefault { get; set; } = false;
@@ -65,8 +67,8 @@ public sealed class AppSettings
             // The folder may not exist yet on the first save, and WriteAllText does not create it.
             Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
             var json = JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true });
-            // Overwrites the whole file, including the WiFi and Google passwords, as plain
-            // indented JSON.
+            // Overwrites the whole file as indented JSON; the WiFi and Google passwords are written
+            // encrypted by ProtectedStringConverter.
             File.WriteAllText(SettingsPath, json);
             AppLog.Write("SETTINGS", $"Saved customer={CustomerId} ({CustomerName})");
         }
@@ -74,5 +76,23 @@ public sealed class AppSettings
         {
             AppLog.Write("SETTINGS", $"Save failed: {ex.Message}");
         }
+    }
+
+    /// <summary>
+    /// Keeps a password in settings.json encrypted for this Windows user (DPAPI, base64). A plain
+    /// value left by an older settings file is read as is and encrypted on the next save.
+    /// </summary>
+    private sealed class ProtectedStringConverter : JsonConverter<string>
+    {
+        public override string Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            var stored = reader.GetString() ?? "";
+            try { return Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser)); }
+            catch (Exception ex) when (ex is FormatException or CryptographicException) { return stored; }
+        }
+
+        public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions options) =>
+            writer.WriteStringValue(Convert.ToBase64String(
+                ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.CurrentUser)));
     }
 }

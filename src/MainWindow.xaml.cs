@@ -114,7 +114,8 @@ public partial class MainWindow : Window
             var mine = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
             // Only Major.Minor.Build is compared, so a revision-only difference never prompts.
             // Example: running 1.4.2, server says "1.4.10" gives 1.4.10 > 1.4.2 and a prompt.
-            if (mine is null || !Version.TryParse(latest, out var v) || v <= new Version(mine.Major, mine.Minor, mine.Build))
+            if (mine is null || !Version.TryParse(latest, out var v) ||
+                new Version(v.Major, v.Minor, Math.Max(v.Build, 0)) <= new Version(mine.Major, mine.Minor, mine.Build))
             {
                 return; // up to date (or we couldn't compare) — carry on silently
             }

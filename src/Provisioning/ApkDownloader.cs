@@ -80,6 +80,14 @@ public static class ApkDownloader
             AppLog.Write("OTA", $"version metadata fetch failed: {hx.GetType().Name}: {hx.Message}");
             throw new InvalidOperationException(BuildHttpErrorMessage(hx, "fetch version info"), hx);
         }
+        catch (System.Text.Json.JsonException jx)
+        {
+            // Not JSON at all, e.g. a hotel WiFi login page answering in the OTA server's place.
+            AppLog.Write("OTA", $"version metadata is not JSON: {jx.Message}");
+            throw new InvalidOperationException(
+                "ota.alvazo.co.za answered with something that isn't version info. " +
+                "If you're on the hotel WiFi, you may need to accept a captive-portal login page first, then try again.", jx);
+        }
         catch (TaskCanceledException tx) when (!ct.IsCancellationRequested)
         {
             // Outer HttpClient.Timeout = 5 min fired before headers came back.
@@ -97,6 +105,7 @@ public static class ApkDownloader
         var cacheDir = CacheDir();
         Directory.CreateDirectory(cacheDir);
         var localPath = Path.Combine(cacheDir, $"hotel-tv-{meta.VersionCode}.apk");
+        var partPath = localPath + ".part";
 
         // The cache is reused only when its hash matches the server's; the expected value is
         // lowercased because ComputeSha256Async always returns lowercase hex and the comparison is
@@ -134,9 +143,9 @@ public static class ApkDownloader
             // zero or less, no progress fraction is reported.
             var total = resp.Content.Headers.ContentLength ?? meta.Size;
             await using var src = await resp.Content.ReadAsStreamAsync(ct);
-            // File.Create truncates any existing file at this path, such as a cached copy whose
-            // hash didn't match.
-            await using var dst = File.Create(localPath);
+            // The body goes to a ".part" file beside the cache entry (File.Create truncates one left
+            // by an earlier failed try); only a verified download takes the cache name below.
+            await using var dst = File.Create(partPath);
 
             var buf = new byte[81920];
             long copied = 0;
@@ -183,7 +192,7 @@ public static class ApkDownloader
                 "The APK download was interrupted (network dropped or disk error). Reconnect to WiFi and try again.", iox);
         }
 
-        var actual = await ComputeSha256Async(localPath, ct);
+        var actual = await ComputeSha256Async(partPath, ct);
         // OrdinalIgnoreCase here accepts the server hash in either case, matching the lowercased
         // comparison used for the cache check.
         if (!string.Equals(actual, meta.Sha256, StringComparison.OrdinalIgnoreCase))
@@ -191,10 +200,11 @@ public static class ApkDownloader
             // A mismatched file is removed so the next call downloads again rather than finding a
             // corrupt cache entry; a failed delete is ignored because the mismatch error is the
             // one the operator needs.
-            try { File.Delete(localPath); } catch { }
+            try { File.Delete(partPath); } catch { }
             AppLog.Write("OTA", $"SHA256 mismatch: expected {meta.Sha256} got {actual}");
             throw new InvalidOperationException("The APK download arrived corrupted (SHA256 didn't match). Almost always a flaky WiFi signal — move closer to the access point and try again.");
         }
+        File.Move(partPath, localPath, overwrite: true);
         log?.Report("Download verified.");
         PruneOldCacheEntries(cacheDir, meta.VersionCode);
         return new DownloadedApk(localPath, meta);

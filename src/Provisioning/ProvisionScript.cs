@@ -1350,7 +1350,6 @@ public sealed class ProvisionScript
         return combinedOutput.Contains("already has a device owner", StringComparison.OrdinalIgnoreCase)
             || combinedOutput.Contains("already a device owner", StringComparison.OrdinalIgnoreCase)
             || combinedOutput.Contains("device owner is already set", StringComparison.OrdinalIgnoreCase)
-            || combinedOutput.Contains("Not allowed to set the device owner", StringComparison.OrdinalIgnoreCase)
             || combinedOutput.Contains("Trying to set the device owner", StringComparison.OrdinalIgnoreCase);
     }
 

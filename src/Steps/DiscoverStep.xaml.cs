@@ -155,6 +155,9 @@ public partial class DiscoverStep : System.Windows.Controls.UserControl
         {
             var client = new AdbClient(_state.AdbPath) { Target = ipPort };
             var hwid = await HardwareId.ReadAsync(client);
+            // A lookup for a TV that is no longer the selected one (staff connected another TV
+            // meanwhile) writes nothing, so it can't overwrite that TV's values.
+            if (_state.SelectedDevice?.IpPort != ipPort) return;
             // The hardware ID is stored even when blank; a blank ID skips the portal lookup, and
             // ExistingRegistration stays null.
             _state.HardwareId = hwid;
@@ -163,7 +166,9 @@ public partial class DiscoverStep : System.Windows.Controls.UserControl
                 return;
             }
 
-            _state.ExistingRegistration = await PortalRegistration.LookupExistingAsync(hwid);
+            var existing = await PortalRegistration.LookupExistingAsync(hwid);
+            if (_state.SelectedDevice?.IpPort != ipPort) return;
+            _state.ExistingRegistration = existing;
             AppLog.Write("DISCOVER", _state.ExistingRegistration == null
                 ? $"Lookup for {ipPort} hwid={hwid}: no existing registration"
                 : $"Lookup for {ipPort} hwid={hwid}: already provisioned room={_state.ExistingRegistration.RoomNumber} customer={_state.ExistingRegistration.CustomerId}");

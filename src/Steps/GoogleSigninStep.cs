@@ -179,15 +179,19 @@ public partial class GoogleSigninStep : UserControl
         // ignored rather than queued.
         if (_adb == null || _busy) return;
         _busy = true;
-        StatusText.Text = "Opening Google sign-in on the TV…";
-        var r = await _adb.ShellAsync("am start -a android.settings.ADD_ACCOUNT_SETTINGS --esa account_types com.google");
-        // If ShellAsync throws, _busy is never reset, and every later action on this step returns
-        // early.
-        StatusText.Text = r.Success
-            ? "The TV should now show Google's sign-in page. Select the email box with the remote, then click button 2."
-            : "Could not open the sign-in screen: " + r.Combined.Trim();
-        AppLog.Write("GOOGLE", $"open add-account: exit={r.ExitCode}");
-        _busy = false;
+        try
+        {
+            StatusText.Text = "Opening Google sign-in on the TV…";
+            var r = await _adb.ShellAsync("am start -a android.settings.ADD_ACCOUNT_SETTINGS --esa account_types com.google");
+            StatusText.Text = r.Success
+                ? "The TV should now show Google's sign-in page. Select the email box with the remote, then click button 2."
+                : "Could not open the sign-in screen: " + r.Combined.Trim();
+            AppLog.Write("GOOGLE", $"open add-account: exit={r.ExitCode}");
+        }
+        finally
+        {
+            _busy = false;
+        }
     }
 
     private async void TypeEmail_Click(object sender, RoutedEventArgs e) => await TypeFieldAsync(Email, "email");
@@ -243,10 +247,16 @@ public partial class GoogleSigninStep : UserControl
     {
         if (_adb == null || _busy) return;
         _busy = true;
-        // Keycode 66 is Enter. PressNextButton and PressNextButton2 share this handler.
-        var r = await _adb.ShellAsync("input keyevent 66");
-        StatusText.Text = r.Success ? "Sent Next / Enter to the TV." : "Failed: " + r.Combined.Trim();
-        _busy = false;
+        try
+        {
+            // Keycode 66 is Enter. PressNextButton and PressNextButton2 share this handler.
+            var r = await _adb.ShellAsync("input keyevent 66");
+            StatusText.Text = r.Success ? "Sent Next / Enter to the TV." : "Failed: " + r.Combined.Trim();
+        }
+        finally
+        {
+            _busy = false;
+        }
     }
 
     private async void Verify_Click(object sender, RoutedEventArgs e)
@@ -262,10 +272,17 @@ public partial class GoogleSigninStep : UserControl
 
         _busy = true;
         StatusText.Text = "Checking the TV's accounts…";
-        var r = await _adb.ShellAsync("dumpsys account");
-        // _busy is cleared before ConnectAsync runs. During the reconnect loop, the other buttons
-        // can still send commands through the existing client.
-        _busy = false;
+        AdbResult r;
+        try
+        {
+            r = await _adb.ShellAsync("dumpsys account");
+        }
+        finally
+        {
+            // _busy is cleared before ConnectAsync runs. During the reconnect loop, the other
+            // buttons can still send commands through the existing client.
+            _busy = false;
+        }
         if (!r.Success)
         {
             StatusText.Text = "Lost the TV connection — reconnecting…";

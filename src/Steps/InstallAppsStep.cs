@@ -160,10 +160,11 @@ public partial class InstallAppsStep : UserControl
             pm = await _adb.ShellAsync("pm list packages", default, TimeSpan.FromSeconds(12));
         }
         var outText = pm.Combined;
-        // Substring match on "package:" + name, so an assigned package that is a prefix of another
-        // installed one (com.x matching com.x.beta) also counts as installed. Only assigned
+        // Whole-line match on "package:" + name, so an assigned package that is a prefix of another
+        // installed one (com.x beside com.x.beta) doesn't count as installed. Only assigned
         // packages end up in the set, so missing never goes negative.
-        _installed = _apps.Where(p => outText.Contains("package:" + p, StringComparison.OrdinalIgnoreCase))
+        var lines = outText.Split('\n', StringSplitOptions.TrimEntries);
+        _installed = _apps.Where(p => lines.Contains("package:" + p, StringComparer.OrdinalIgnoreCase))
                           .ToHashSet(StringComparer.OrdinalIgnoreCase);
         int missing = _apps.Count - _installed.Count;
         StatusText.Text = missing == 0 ? $"All {_apps.Count} app(s) installed ✓" : $"{missing} of {_apps.Count} still to install.";
@@ -189,7 +190,7 @@ public partial class InstallAppsStep : UserControl
     private async Task PumpQueueAsync()
     {
         // _busy is shared with Refresh, Reconnect and Fallback, so while any of those runs a new
-        // click only enqueues; the queued item waits until the next Install click starts a pump.
+        // click only enqueues; that action starts the pump again when it ends.
         if (_busy) return;                                          // someone else is pumping
         _busy = true;
         try
@@ -265,7 +266,7 @@ public partial class InstallAppsStep : UserControl
         if (_busy) return;
         _busy = true;
         try { await CheckAccountAsync(); await RefreshAsync(); }
-        finally { _busy = false; }
+        finally { _busy = false; _ = PumpQueueAsync(); }
     }
 
     private async void Reconnect_Click(object sender, RoutedEventArgs e)
@@ -273,7 +274,7 @@ public partial class InstallAppsStep : UserControl
         if (_busy) return;
         _busy = true;
         try { await ConnectAsync(); }
-        finally { _busy = false; }
+        finally { _busy = false; _ = PumpQueueAsync(); }
     }
 
     /// <summary>Fallback when the auto-keypress didn't land on "Install": fires keyevent 23 (OK) once more.</summary>
@@ -286,7 +287,7 @@ public partial class InstallAppsStep : UserControl
             await _adb.ShellAsync("input keyevent 23", default, TimeSpan.FromSeconds(8));
             StatusText.Text = "Sent Install — watch the TV; it should start downloading. Click Refresh once it's done.";
         }
-        finally { _busy = false; }
+        finally { _busy = false; _ = PumpQueueAsync(); }
     }
 
     private static string FriendlyAppName(string pkg)

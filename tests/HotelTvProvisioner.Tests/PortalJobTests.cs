@@ -68,6 +68,12 @@ public sealed class PortalJobTests(StandIns fx)
         File.WriteAllText(Path.Combine(fx.ApkCache, "hotel-tv-40.apk"), "older");
         File.WriteAllText(Path.Combine(fx.ApkCache, "hotel-tv-41.apk"), "previous");
 
+        // A download cancelled partway leaves nothing under the cache name.
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(
+            () => ApkDownloader.FetchLatestAsync(null, new Fraction(_ => cancel.Cancel()), cancel.Token));
+        Assert.False(File.Exists(Path.Combine(fx.ApkCache, "hotel-tv-42.apk")));
+
         var apk = await ApkDownloader.FetchLatestAsync();
         Assert.Equal((42, Path.Combine(fx.ApkCache, "hotel-tv-42.apk")), (apk.Metadata.VersionCode, apk.LocalPath));
         Assert.Equal(File.ReadAllBytes(Path.Combine(fx.DataDir, "apks", "hotel-tv-42.apk")), File.ReadAllBytes(apk.LocalPath));
@@ -77,6 +83,11 @@ public sealed class PortalJobTests(StandIns fx)
         var log = new Reports();
         await ApkDownloader.FetchLatestAsync(log);
         Assert.Contains("APK already cached and SHA256 matches — skipping download.", log);
+    }
+
+    private sealed class Fraction(Action<double> onReport) : IProgress<double>
+    {
+        public void Report(double value) => onReport(value);
     }
 
     [Fact]
