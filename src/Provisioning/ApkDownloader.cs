@@ -197,9 +197,8 @@ public static class ApkDownloader
         // comparison used for the cache check.
         if (!string.Equals(actual, meta.Sha256, StringComparison.OrdinalIgnoreCase))
         {
-            // A mismatched file is removed so the next call downloads again rather than finding a
-            // corrupt cache entry; a failed delete is ignored because the mismatch error is the
-            // one the operator needs.
+            // The mismatched download never takes the cache name and is removed; a failed delete is
+            // ignored because the mismatch error is the one the operator needs.
             try { File.Delete(partPath); } catch { }
             AppLog.Write("OTA", $"SHA256 mismatch: expected {meta.Sha256} got {actual}");
             throw new InvalidOperationException("The APK download arrived corrupted (SHA256 didn't match). Almost always a flaky WiFi signal — move closer to the access point and try again.");
