@@ -15,7 +15,7 @@ public static class CastFix
     private static async Task<string> StateLineAsync(AdbClient adb, CancellationToken ct)
     {
         var d = await adb.ShellAsync(
-            "dumpsys package com.google.android.apps.mediashell | grep -E " +
+            $"dumpsys package {Pkg} | grep -E " +
             "'enabled=|lastDisabledCaller|hidden=|suspended=|installed=|stopped=|versionName=' | head -8",
             ct, TimeSpan.FromSeconds(20));
         if (TransportFailed(d)) return "(unreachable)";
@@ -32,7 +32,7 @@ public static class CastFix
     private static async Task<bool> IsHiddenAsync(AdbClient adb, CancellationToken ct)
     {
         var d = await adb.ShellAsync(
-            "dumpsys package com.google.android.apps.mediashell | grep -m1 -oE 'hidden=(true|false)'",
+            $"dumpsys package {Pkg} | grep -m1 -oE 'hidden=(true|false)'",
             ct, TimeSpan.FromSeconds(20));
         if (TransportFailed(d)) return false;
         return d.Stdout.Contains("hidden=true");
@@ -41,7 +41,7 @@ public static class CastFix
     public static async Task<CastState> ReadAsync(AdbClient adb, CancellationToken ct)
     {
         var r = await adb.ShellAsync(
-            "dumpsys package com.google.android.apps.mediashell | grep -m1 -oE 'enabled=[0-9]'",
+            $"dumpsys package {Pkg} | grep -m1 -oE 'enabled=[0-9]'",
             ct, TimeSpan.FromSeconds(20));
 
         // Transport failure is Unknown, NOT Missing — "no package" would wrongly
@@ -52,7 +52,7 @@ public static class CastFix
         if (!m.Success)
         {
             // No usable state line. Decide absent vs unreadable via `pm list packages`.
-            var list = await adb.ShellAsync("pm list packages com.google.android.apps.mediashell", ct, TimeSpan.FromSeconds(15));
+            var list = await adb.ShellAsync("pm list packages " + Pkg, ct, TimeSpan.FromSeconds(15));
             if (TransportFailed(list)) return CastState.Unknown;
             // A package that is listed but gave no enabled= line is Unknown, not Missing; only an
             // absent listing means the receiver isn't installed.

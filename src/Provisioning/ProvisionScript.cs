@@ -100,7 +100,7 @@ public sealed class ProvisionScript
                 try
                 {
                     // Stop the kiosk first so it cannot cover the settings screen opened next.
-                    await _adb.ShellAsync("am force-stop co.za.ixrofen.hoteldominate",
+                    await _adb.ShellAsync($"am force-stop {Package}",
                         ct, TimeSpan.FromSeconds(5));
                     var settingsOpen = await _adb.ShellAsync(
                         "am start -a android.settings.SYNC_SETTINGS", ct, TimeSpan.FromSeconds(5));
@@ -432,7 +432,7 @@ public sealed class ProvisionScript
                 // from running on an owned TV.
                 await _adb.ShellAsync("pm clear com.google.android.gms", ct);
                 var ownerSet = await _adb.ShellAsync(
-                    "dpm set-device-owner co.za.ixrofen.hoteldominate/.HotelDeviceAdmin",
+                    $"dpm set-device-owner {DeviceAdmin}",
                     ct, TimeSpan.FromSeconds(30));
                 var combined = ownerSet.Combined;
                 AppLog.Write("PROVISION", $"dpm set-device-owner result: {combined.Replace('\n', '|')}");
@@ -469,17 +469,17 @@ public sealed class ProvisionScript
             await _adb.ConnectAsync(_state.SelectedDevice.IpPort, targetTimeout: 3, ct: ct);
 
             var s6 = Start("Set Atrium as the home launcher");
-            await _adb.ShellAsync("cmd package set-home-activity co.za.ixrofen.hoteldominate/.MainActivity", ct);
+            await _adb.ShellAsync($"cmd package set-home-activity {MainActivity}", ct);
 
             // Disable competing launchers as belt-and-braces. Each call tolerated failure
             // (some packages aren't installed).
             foreach (var comp in CompetingLaunchers)
                 await _adb.ShellAsync($"pm disable-user --user 0 {comp}", ct);
 
-            await _adb.ShellAsync("dumpsys deviceidle whitelist +co.za.ixrofen.hoteldominate", ct);
-            await _adb.ShellAsync("appops set co.za.ixrofen.hoteldominate APP_AUTO_START allow", ct);
-            await _adb.ShellAsync("appops set co.za.ixrofen.hoteldominate APP_ASSOC_START allow", ct);
-            await _adb.ShellAsync("appops set co.za.ixrofen.hoteldominate SYSTEM_ALERT_WINDOW allow", ct);
+            await _adb.ShellAsync($"dumpsys deviceidle whitelist +{Package}", ct);
+            await _adb.ShellAsync($"appops set {Package} APP_AUTO_START allow", ct);
+            await _adb.ShellAsync($"appops set {Package} APP_ASSOC_START allow", ct);
+            await _adb.ShellAsync($"appops set {Package} SYSTEM_ALERT_WINDOW allow", ct);
             // Survive an accidental Power+Vol-Up by the guest.
             await _adb.ShellAsync("settings put secure accessibility_shortcut_enabled 0", ct);
 
@@ -501,7 +501,7 @@ public sealed class ProvisionScript
                     // Services are kept by package prefix, so every Atrium service survives. The
                     // list is rewritten only if something was dropped.
                     var keep = list.Where(x => x.StartsWith(
-                        "co.za.ixrofen.hoteldominate/")).ToArray();
+                        Package + "/")).ToArray();
                     if (keep.Length != list.Length)
                     {
                         await _adb.ShellAsync(
@@ -700,7 +700,7 @@ public sealed class ProvisionScript
             }
 
             // Bounce the kiosk so it re-reads SharedPreferences and renders.
-            await _adb.ShellAsync("am force-stop co.za.ixrofen.hoteldominate", ct);
+            await _adb.ShellAsync($"am force-stop {Package}", ct);
             await Task.Delay(TimeSpan.FromMilliseconds(500), ct);
 
             var s10 = Start("Launch Atrium app");
@@ -777,9 +777,9 @@ public sealed class ProvisionScript
                 // moved focus or closed it.
                 for (int pressAttempt = 1; pressAttempt <= 2; pressAttempt++)
                 {
-                    await _adb.ShellAsync("am force-stop co.za.ixrofen.hoteldominate", ct);
+                    await _adb.ShellAsync($"am force-stop {Package}", ct);
                     await _adb.ShellAsync(
-                        "am start -a android.settings.APPLICATION_DETAILS_SETTINGS -d package:com.google.android.apps.mediashell", ct);
+                        $"am start -a android.settings.APPLICATION_DETAILS_SETTINGS -d package:{CastFix.Pkg}", ct);
                     var done = await _askOperator(
                         "Casting could not be enabled automatically on this TV.\n\n" +
                         "The Google Cast screen is now OPEN on the TV.\n\n" +
@@ -807,7 +807,7 @@ public sealed class ProvisionScript
                 // Key code 4 is Back, which leaves the settings screen. Monkey then brings the
                 // kiosk back to the front however the loop ended.
                 await _adb.ShellAsync("input keyevent 4", ct);
-                await _adb.ShellAsync("monkey -p co.za.ixrofen.hoteldominate -c android.intent.category.LAUNCHER 1", ct);
+                await _adb.ShellAsync($"monkey -p {Package} -c android.intent.category.LAUNCHER 1", ct);
             }
             Report(s11a);
 
@@ -1469,7 +1469,7 @@ public sealed class ProvisionScript
         try
         {
             var result = await _adb.ShellAsync(
-                "dumpsys package co.za.ixrofen.hoteldominate | grep -m1 versionCode",
+                $"dumpsys package {Package} | grep -m1 versionCode",
                 ct, TimeSpan.FromSeconds(15));
             // Only the first versionCode line is read. A value too large for int makes int.Parse
             // throw, which the catch turns into -1.
