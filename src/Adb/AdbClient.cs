@@ -52,17 +52,17 @@ public sealed class AdbClient
     public Task<AdbResult> RunTargetedAsync(string args, CancellationToken ct = default, TimeSpan? timeout = null) =>
         RunAsync(new ProcessStartInfo { Arguments = (Target is null ? "" : $"-s {Target} ") + args }, ct, timeout);
 
-    public async Task<bool> ConnectAsync(string ipPort, int targetTimeout = 3, CancellationToken ct = default) =>
-        (await ConnectWithDetailAsync(ipPort, targetTimeout, ct)).Success;
+    public async Task<bool> ConnectAsync(string ipPort, int attempts = 3, CancellationToken ct = default) =>
+        (await ConnectWithDetailAsync(ipPort, attempts, ct)).Success;
 
     /// <summary>
     /// <c>adb connect</c>, then the device's state, which must read <c>device</c>; tried once a
-    /// second until <paramref name="targetTimeout"/> tries have failed.
+    /// second until <paramref name="attempts"/> tries have failed.
     /// </summary>
-    public async Task<AdbConnectResult> ConnectWithDetailAsync(string ipPort, int targetTimeout = 3, CancellationToken ct = default)
+    public async Task<AdbConnectResult> ConnectWithDetailAsync(string ipPort, int attempts = 3, CancellationToken ct = default)
     {
         var detail = "";
-        for (var attempt = 1; attempt <= Math.Max(1, targetTimeout); attempt++)
+        for (var attempt = 1; attempt <= Math.Max(1, attempts); attempt++)
         {
             if (attempt > 1) await Task.Delay(TimeSpan.FromSeconds(1), ct);
             try

@@ -100,9 +100,9 @@ public static class CastFix
         // (pm uninstall --user 0 keeps the APK; install-existing brings it
         // back), logging what each command printed. Exit code is not success —
         // the read-back decides.
-        var log0 = await adb.ShellAsync("pm uninstall --user 0 " + Pkg, ct, TimeSpan.FromSeconds(25));
+        var uninstall = await adb.ShellAsync("pm uninstall --user 0 " + Pkg, ct, TimeSpan.FromSeconds(25));
         var reinstate = await adb.ShellAsync("pm install-existing --user 0 " + Pkg, ct, TimeSpan.FromSeconds(25));
-        log($"pm uninstall --user 0 → exit={log0.ExitCode} {Squash(log0.Combined)}; install-existing → exit={reinstate.ExitCode} {Squash(reinstate.Combined)}");
+        log($"pm uninstall --user 0 → exit={uninstall.ExitCode} {Squash(uninstall.Combined)}; install-existing → exit={reinstate.ExitCode} {Squash(reinstate.Combined)}");
         log($"Receiver state after package reset: {await StateLineAsync(adb, ct)}");
 
         // Reconnect before the read-back; a failure here is harmless.

@@ -41,15 +41,15 @@ public static class PortalRegistration
             location?.Trim() ?? "");
         // Shared by every log line for this call so the register request and its response can be
         // grouped together.
-        const string LogIp = "REGISTER";   // not a TV IP; a tag for the log
-        AppLog.Write(LogIp, $"POST {Url} body={{hardwareId={hardwareId}, customerId={customerId}, roomNumber={roomNumber}, location={(string.IsNullOrWhiteSpace(location) ? "(none)" : location)}, tvRole={tvRole ?? "(default)"}}}");
+        const string LogTag = "REGISTER";
+        AppLog.Write(LogTag, $"POST {Url} body={{hardwareId={hardwareId}, customerId={customerId}, roomNumber={roomNumber}, location={(string.IsNullOrWhiteSpace(location) ? "(none)" : location)}, tvRole={tvRole ?? "(default)"}}}");
         try
         {
             var resp = await http.PostAsJsonAsync(Url, body, ct);
             // The body is read before the status check so that the failure message and the log
             // both contain the portal's text.
             var payload = await resp.Content.ReadAsStringAsync(ct);
-            AppLog.Write(LogIp, $"Response {(int)resp.StatusCode}: {payload}");
+            AppLog.Write(LogTag, $"Response {(int)resp.StatusCode}: {payload}");
 
             string? customerName = null;
             try

@@ -302,8 +302,8 @@ public sealed class ProvisionScript
                 // -r replaces the installed app and keeps its data, so a re-run keeps the kiosk's
                 // stored settings. Success is judged from the "Success" text in the output, not
                 // from the exit status.
-                var pushLocal = $"install -r \"{apk.LocalPath}\"";
-                var install = await _adb.RunTargetedAsync(pushLocal, ct, TimeSpan.FromMinutes(3));
+                var installArgs = $"install -r \"{apk.LocalPath}\"";
+                var install = await _adb.RunTargetedAsync(installArgs, ct, TimeSpan.FromMinutes(3));
                 // One retry for the first-call reliability issue we saw with the Skyworth panels.
                 if (!install.Combined.Contains("Success", StringComparison.OrdinalIgnoreCase))
                 {
@@ -313,7 +313,7 @@ public sealed class ProvisionScript
                     // A reconnect failure is ignored here because the retry itself shows whether
                     // the link is back.
                     try { await _adb.ConnectAsync(_state.SelectedDevice.IpPort, 3, ct); } catch { }
-                    install = await _adb.RunTargetedAsync(pushLocal, ct, TimeSpan.FromMinutes(3));
+                    install = await _adb.RunTargetedAsync(installArgs, ct, TimeSpan.FromMinutes(3));
                 }
                 // Two failed attempts stop the run before any device-owner change.
                 if (!install.Combined.Contains("Success", StringComparison.OrdinalIgnoreCase))
@@ -466,7 +466,7 @@ public sealed class ProvisionScript
             // Give the device-policy change time to settle, then reconnect, since the link can
             // drop after ownership changes.
             await Task.Delay(TimeSpan.FromSeconds(4), ct);
-            await _adb.ConnectAsync(_state.SelectedDevice.IpPort, targetTimeout: 3, ct: ct);
+            await _adb.ConnectAsync(_state.SelectedDevice.IpPort, attempts: 3, ct: ct);
 
             var s6 = Start("Set Atrium as the home launcher");
             await _adb.ShellAsync($"cmd package set-home-activity {MainActivity}", ct);
@@ -675,7 +675,7 @@ public sealed class ProvisionScript
                         registeredHwidWasAppScoped = hw.IsAppScoped;
                         var regResult = await PortalRegistration.RegisterAsync(
                             hw.Hwid, _state.CustomerId!, _state.RoomNumber!, _state.TvRole, ct, _state.Location);
-                        const string appRepro =
+                        const string fallbackIdNote =
                             " Couldn't read the TV's own device ID, so this used a fallback ID that the TV may not match — the wizard checks and repairs it before the reboot.";
                         // A registration that succeeded on a fallback ID is still a warning,
                         // because the TV may report a different ID after boot.
@@ -683,7 +683,7 @@ public sealed class ProvisionScript
                             ? (hw.IsAppScoped ? StepState.Ok : StepState.Warn)
                             : StepState.Warn;
                         s9z.Detail = regResult.Ok && !hw.IsAppScoped
-                            ? regResult.Message + appRepro
+                            ? regResult.Message + fallbackIdNote
                             : regResult.Message;
                         // Adopt the canonical customer name the portal returned.
                         if (regResult.Ok && !string.IsNullOrWhiteSpace(regResult.CustomerName))
@@ -1118,7 +1118,7 @@ public sealed class ProvisionScript
                 $"ADB hwid rescue attempt for {_state.SelectedDevice.IpPort} (current registration {currentRegisteredHwid})");
 
             var link = await _adb.ConnectWithDetailAsync(
-                _state.SelectedDevice.IpPort, targetTimeout: 3, ct: ct);
+                _state.SelectedDevice.IpPort, attempts: 3, ct: ct);
             if (!link.Success)
             {
                 AppLog.Write("VERIFY",

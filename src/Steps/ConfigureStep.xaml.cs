@@ -11,10 +11,10 @@ public partial class ConfigureStep : UserControl
 
     public ConfigureStep(ProvisionerState state, System.Action next, System.Action back)
     {
-        const string L = "CONFIGURE";
+        const string LogTag = "CONFIGURE";
         // Written before InitializeComponent, so the entry appears even if building the XAML
         // throws.
-        AppLog.Write(L, $"ctor: selected={state.SelectedDevice?.IpPort ?? "null"} mfg=\"{state.SelectedDevice?.Manufacturer}\" model=\"{state.SelectedDevice?.Model}\"");
+        AppLog.Write(LogTag, $"ctor: selected={state.SelectedDevice?.IpPort ?? "null"} mfg=\"{state.SelectedDevice?.Manufacturer}\" model=\"{state.SelectedDevice?.Model}\"");
         InitializeComponent();
         _state = state;
         _next = next;
