@@ -229,7 +229,7 @@ public static class CastFix
 
         // Only the first 14 distinct non-blank texts are kept, enough to tell the App-info page
         // from the kiosk in one log line.
-        var texts = System.Text.RegularExpressions.Regex.Matches(r.Stdout, @"text=""([^""]*)""")
+        var texts = Regex.Matches(r.Stdout, @"text=""([^""]*)""")
             .Select(m => m.Groups[1].Value)
             .Where(t => !string.IsNullOrWhiteSpace(t))
             .Distinct()
@@ -268,7 +268,7 @@ public static class CastFix
     {
         static string Attr(string node, string name)
         {
-            var m = System.Text.RegularExpressions.Regex.Match(node, @"\b" + name + @"=""([^""]*)""");
+            var m = Regex.Match(node, @"\b" + name + @"=""([^""]*)""");
             // Only &amp; is decoded; other entities stay as written, so labels holding them will
             // not match "Enable" exactly.
             return m.Success ? m.Groups[1].Value.Replace("&amp;", "&") : "";
@@ -282,7 +282,7 @@ public static class CastFix
         int focusedRow = -1;                 // index in rows of the row holding focus
         bool seenFocus = false;
 
-        foreach (System.Text.RegularExpressions.Match nm in System.Text.RegularExpressions.Regex.Matches(xml, @"<node\b[^>]*>"))
+        foreach (Match nm in Regex.Matches(xml, @"<node\b[^>]*>"))
         {
             var node = nm.Value;
             if (pkg is null)

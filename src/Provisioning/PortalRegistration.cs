@@ -67,7 +67,7 @@ public static class PortalRegistration
 
             // A 409 is returned as success so that an install on an already-registered TV is not
             // blocked.
-            if (resp.StatusCode == System.Net.HttpStatusCode.Conflict)
+            if (resp.StatusCode == HttpStatusCode.Conflict)
                 // Let the install continue and just report the conflict.
                 return new PortalRegistrationResult(true,
                     "TV was already pre-registered — left as-is.", customerName);

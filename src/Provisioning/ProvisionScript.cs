@@ -336,7 +336,7 @@ public sealed class ProvisionScript
                 && !string.IsNullOrWhiteSpace(_state.WifiSsid)
                 && !string.IsNullOrWhiteSpace(_state.WifiPassword))
             {
-                var s3c = Start($"Save WiFi to the TV (before lockdown)");
+                var s3c = Start("Save WiFi to the TV (before lockdown)");
                 try
                 {
                     await _adb.ShellAsync("svc wifi enable", ct, TimeSpan.FromSeconds(5));
@@ -674,7 +674,7 @@ public sealed class ProvisionScript
                         registeredHwid = hw.Hwid;
                         registeredHwidWasAppScoped = hw.IsAppScoped;
                         var regResult = await PortalRegistration.RegisterAsync(
-                            hw.Hwid, _state.CustomerId!, _state.RoomNumber!, _state.TvRole, ct, _state.Location);
+                            hw.Hwid, _state.CustomerId, _state.RoomNumber, _state.TvRole, ct, _state.Location);
                         const string fallbackIdNote =
                             " Couldn't read the TV's own device ID, so this used a fallback ID that the TV may not match — the wizard checks and repairs it before the reboot.";
                         // A registration that succeeded on a fallback ID is still a warning,
@@ -687,7 +687,7 @@ public sealed class ProvisionScript
                             : regResult.Message;
                         // Adopt the canonical customer name the portal returned.
                         if (regResult.Ok && !string.IsNullOrWhiteSpace(regResult.CustomerName))
-                            _state.CustomerName = regResult.CustomerName!;
+                            _state.CustomerName = regResult.CustomerName;
                     }
                 }
                 catch (Exception ex)
@@ -741,7 +741,7 @@ public sealed class ProvisionScript
             if (ownerOk && homeOk)
             {
                 s11.State = StepState.Ok;
-                s11.Detail = $"Device owner ✓  Home launcher ✓";
+                s11.Detail = "Device owner ✓  Home launcher ✓";
                 Report(s11);
 
                 // --- Now that the TV is fully configured, make casting ACTUALLY work. ---
@@ -897,7 +897,7 @@ public sealed class ProvisionScript
                         {
                             AppLog.Write("VERIFY", $"pre-reboot hwid repair {registeredHwid} -> {hw.Hwid}");
                             var fixedUp = await PortalRegistration.FixHwidAsync(
-                                registeredHwid, hw.Hwid, _state.CustomerId!, _state.RoomNumber!, ct, _state.Location);
+                                registeredHwid, hw.Hwid, _state.CustomerId, _state.RoomNumber, ct, _state.Location);
                             if (fixedUp)
                             {
                                 registeredHwid = hw.Hwid;
@@ -1047,7 +1047,7 @@ public sealed class ProvisionScript
                 {
                     AppLog.Write("VERIFY", $"socket alternate {alternate} reported for {currentHwid} — healing registration");
                     if (await PortalRegistration.FixHwidAsync(
-                            currentHwid, alternate, _state.CustomerId!, _state.RoomNumber!, ct, _state.Location))
+                            currentHwid, alternate, _state.CustomerId, _state.RoomNumber, ct, _state.Location))
                     {
                         currentHwid = alternate;
                         AppLog.Write("VERIFY", $"registration healed from socket alternate; continuing verification on {currentHwid}");
@@ -1157,8 +1157,8 @@ public sealed class ProvisionScript
             var fixedUp = await PortalRegistration.FixHwidAsync(
                 currentRegisteredHwid,
                 hw.Hwid,
-                _state.CustomerId!,
-                _state.RoomNumber!,
+                _state.CustomerId,
+                _state.RoomNumber,
                 ct,
                 _state.Location);
             // The new ID is returned only when the portal accepted the correction. On refusal the

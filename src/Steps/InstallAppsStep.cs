@@ -159,11 +159,10 @@ public partial class InstallAppsStep : UserControl
             await _adb.ConnectAsync(_state.SelectedDevice!.IpPort, 2);
             pm = await _adb.ShellAsync("pm list packages", default, TimeSpan.FromSeconds(12));
         }
-        var outText = pm.Combined;
         // Whole-line match on "package:" + name, so an assigned package that is a prefix of another
         // installed one (com.x beside com.x.beta) doesn't count as installed. Only assigned
         // packages end up in the set, so missing never goes negative.
-        var lines = outText.Split('\n', StringSplitOptions.TrimEntries);
+        var lines = pm.Combined.Split('\n', StringSplitOptions.TrimEntries);
         _installed = _apps.Where(p => lines.Contains("package:" + p, StringComparer.OrdinalIgnoreCase))
                           .ToHashSet(StringComparer.OrdinalIgnoreCase);
         int missing = _apps.Count - _installed.Count;

@@ -169,12 +169,12 @@ public partial class ProvisionStep : UserControl
         {
             (string g, Brush b) = s.State switch
             {
-                StepState.Pending => ("…", (Brush)Brushes.Gray),
-                StepState.Running => ("•", (Brush)Brushes.DodgerBlue),
-                StepState.Ok => ("✓", (Brush)new SolidColorBrush(Color.FromRgb(46, 125, 50))),
-                StepState.Warn => ("!", (Brush)new SolidColorBrush(Color.FromRgb(237, 108, 2))),
-                StepState.Failed => ("✗", (Brush)new SolidColorBrush(Color.FromRgb(198, 40, 40))),
-                _ => ("?", (Brush)Brushes.Gray),
+                StepState.Pending => ("…", Brushes.Gray),
+                StepState.Running => ("•", Brushes.DodgerBlue),
+                StepState.Ok => ("✓", new SolidColorBrush(Color.FromRgb(46, 125, 50))),
+                StepState.Warn => ("!", new SolidColorBrush(Color.FromRgb(237, 108, 2))),
+                StepState.Failed => ("✗", new SolidColorBrush(Color.FromRgb(198, 40, 40))),
+                _ => ("?", Brushes.Gray),
             };
             // A null detail becomes empty, which collapses the detail line.
             Glyph = g; GlyphBrush = b; Detail = s.Detail ?? "";
