@@ -12,12 +12,12 @@ using HotelTvProvisioner.Provisioning;
 
 namespace HotelTvProvisioner.Steps;
 
+/// <summary>
+/// Step that runs the provisioning script once, when the control loads, and shows each step's
+/// progress and the final result.
+/// </summary>
 public partial class ProvisionStep : UserControl
 {
-    /// <summary>
-    /// Step that runs the provisioning script once, when the control loads, and shows each step's
-    /// progress and the final result.
-    /// </summary>
     private readonly ProvisionerState _state;
     private readonly Action _next;
     private readonly ObservableCollection<StepRow> _rows = new();

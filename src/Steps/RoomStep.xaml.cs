@@ -5,12 +5,12 @@ using System.Windows.Controls;
 
 namespace HotelTvProvisioner.Steps;
 
+/// <summary>
+/// Step where the operator enters room number, location and TV role, and can keep or replace an
+/// existing registration.
+/// </summary>
 public partial class RoomStep : UserControl
 {
-    /// <summary>
-    /// Step where the operator enters room number, location and TV role, and can keep or replace an
-    /// existing registration.
-    /// </summary>
     private readonly ProvisionerState _state;
     private readonly Action _next;
     private readonly Action _back;

@@ -4,11 +4,11 @@ using System.Windows.Controls;
 
 namespace HotelTvProvisioner.Steps;
 
+/// <summary>
+/// First step; there is nothing before it, so back is hidden.
+/// </summary>
 public partial class WelcomeStep : UserControl
 {
-    /// <summary>
-    /// First step; there is nothing before it, so back is hidden.
-    /// </summary>
     private readonly Action _next;
     public WelcomeStep(Action next)
     {
