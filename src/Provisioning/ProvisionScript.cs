@@ -55,17 +55,17 @@ public sealed class ProvisionScript
         bool registeredHwidWasAppScoped = false;
         try
         {
-            var s1 = Start("Connect to TV");
+            var connectStep = Start("Connect to TV");
             var link = await _adb.ConnectWithDetailAsync(_state.SelectedDevice.IpPort, 3, ct);
             if (!link.Success)
             {
-                s1.State = StepState.Failed;
-                s1.Detail = link.InstallerAdvice;
-                Report(s1);
-                return Fail(steps, s1.Detail);
+                connectStep.State = StepState.Failed;
+                connectStep.Detail = link.InstallerAdvice;
+                Report(connectStep);
+                return Fail(steps, connectStep.Detail);
             }
-            s1.State = StepState.Ok;
-            Report(s1);
+            connectStep.State = StepState.Ok;
+            Report(connectStep);
 
             // Fresh-check happens BEFORE any app-state changes.
             //
@@ -77,15 +77,15 @@ public sealed class ProvisionScript
             // When Atrium is ALREADY the device owner this gate must not
             // fire: once set, accounts no longer block anything, so a re-run
             // on an owned TV just repairs it as it is.
-            var s1b = Start("Check the TV is factory-fresh");
+            var freshCheckStep = Start("Check the TV is factory-fresh");
             // When Atrium already owns the device, accounts are counted only to report them; the
             // gate below is skipped entirely. Every return path before set-device-owner leaves the
             // app state unchanged.
             if (await IsDeviceOwnerAppAsync(ct))
             {
                 var owned = (await SignedInAccountsAsync(ct)).Count;
-                s1b.State = StepState.Ok;
-                s1b.Detail = $"Atrium is already Device Owner, so accounts cannot block " +
+                freshCheckStep.State = StepState.Ok;
+                freshCheckStep.Detail = $"Atrium is already Device Owner, so accounts cannot block " +
                              $"anything: this run repairs the TV as it is" +
                              (owned > 0 ? $" ({owned} account(s) present, left alone)." : ".");
             }
@@ -115,8 +115,8 @@ public sealed class ProvisionScript
                     AppLog.Write("PROVISION", "could not open Accounts settings: " + ex.Message);
                 }
 
-                s1b.State = StepState.Failed;
-                s1b.Detail =
+                freshCheckStep.State = StepState.Failed;
+                freshCheckStep.Detail =
                     "This TV has an account signed in (" + string.Join(", ", accounts) + ") " +
                     "and Atrium is not yet Device Owner, which that account blocks.\n\n" +
                     "The TV's Accounts screen has been opened for you: remove every account with " +
@@ -124,26 +124,26 @@ public sealed class ProvisionScript
                     "If an account cannot be removed: Settings → Device Preferences → Reset → " +
                     "Factory data reset, and do not sign in to anything afterwards.\n\n" +
                     "Nothing else on the TV has been changed.";
-                Report(s1b);
-                return Fail(steps, s1b.Detail);
+                Report(freshCheckStep);
+                return Fail(steps, freshCheckStep.Detail);
             }
-            s1b.State = StepState.Ok;
-            s1b.Detail = "No accounts signed in — Device Owner can be set.";
+            freshCheckStep.State = StepState.Ok;
+            freshCheckStep.Detail = "No accounts signed in — Device Owner can be set.";
             } // end of the factory-fresh gate (skipped once Atrium is device owner)
-            Report(s1b);
+            Report(freshCheckStep);
 
             // Skip-install optimisation: if the TV is already at or above the EC2 APK's
             // versionCode, we don't need to download + reinstall. Just confirm device-owner
             // is intact and continue with the lockdown / Cast / registration flow.
-            var s2 = Start("Check latest app version");
+            var versionStep = Start("Check latest app version");
             var installedCode = await InstalledVersionCodeAsync(ct);
             VersionMetadata meta;
             try { meta = await ApkDownloader.FetchMetadataAsync(ct); }
             catch (Exception ex)
             {
-                s2.State = StepState.Failed;
-                s2.Detail = ex.Message;
-                Report(s2);
+                versionStep.State = StepState.Failed;
+                versionStep.Detail = ex.Message;
+                Report(versionStep);
                 return Fail(steps, ex.Message);
             }
 
@@ -152,8 +152,8 @@ public sealed class ProvisionScript
             // always below any real versionCode, so those cases take the download path.
             if (installedCode >= meta.VersionCode)
             {
-                s2.State = StepState.Ok;
-                s2.Detail = $"TV already on v{meta.Version} (code {installedCode}) — skipping download + install.";
+                versionStep.State = StepState.Ok;
+                versionStep.Detail = $"TV already on v{meta.Version} (code {installedCode}) — skipping download + install.";
             }
             else
             {
@@ -162,10 +162,10 @@ public sealed class ProvisionScript
                 var sizeMb = meta.Size / 1024 / 1024;
                 // installedCode > 0 separates an upgrade from a first install, where the code is
                 // -1.
-                s2.Detail = installedCode > 0
+                versionStep.Detail = installedCode > 0
                     ? $"Updating {installedCode} → {meta.VersionCode} — 0% of {sizeMb} MB"
                     : $"Downloading v{meta.Version} ({meta.VersionCode}) — 0% of {sizeMb} MB";
-                Report(s2);
+                Report(versionStep);
                 // A progress callback can repeat the same percentage, so only a rise is reported.
                 // Progress<T> runs the callback on the captured context, so lastPct is not updated
                 // by two callbacks at once.
@@ -175,30 +175,30 @@ public sealed class ProvisionScript
                     var pct = (int)(fraction * 100);
                     if (pct <= lastPct) return;
                     lastPct = pct;
-                    s2.Detail = installedCode > 0
+                    versionStep.Detail = installedCode > 0
                         ? $"Updating {installedCode} → {meta.VersionCode} — {pct}% of {sizeMb} MB"
                         : $"Downloading v{meta.Version} ({meta.VersionCode}) — {pct}% of {sizeMb} MB";
-                    Report(s2);
+                    Report(versionStep);
                 });
                 try
                 {
                     apk = await ApkDownloader.FetchLatestAsync(_log, downloadProgress, ct);
-                    s2.State = StepState.Ok;
-                    s2.Detail = $"v{apk.Metadata.Version} ({apk.Metadata.VersionCode}) ready to install.";
+                    versionStep.State = StepState.Ok;
+                    versionStep.Detail = $"v{apk.Metadata.Version} ({apk.Metadata.VersionCode}) ready to install.";
                 }
                 catch (Exception ex)
                 {
-                    s2.State = StepState.Failed;
-                    s2.Detail = ex.Message;
-                    Report(s2);
+                    versionStep.State = StepState.Failed;
+                    versionStep.Detail = ex.Message;
+                    Report(versionStep);
                     return Fail(steps, ex.Message);
                 }
             }
-            Report(s2);
+            Report(versionStep);
 
             // Disable setup wizard EARLY — before any other adb-shell work
             // that might time out — so the next reboot is already clean.
-            var s3 = Start("Disable Android setup wizard");
+            var setupWizardStep = Start("Disable Android setup wizard");
             // These settings mark setup as finished. Without them, the TV's own first-run wizard
             // could take over the screen on the next reboot.
             await _adb.ShellAsync("settings put global device_provisioned 1", ct);
@@ -219,34 +219,34 @@ public sealed class ProvisionScript
             await _adb.ShellAsync("settings put global upload_apk_enable 0", ct);
             await _adb.ShellAsync("settings put global verifier_verify_adb_installs 0", ct);
 
-            s3.State = StepState.Ok;
-            Report(s3);
+            setupWizardStep.State = StepState.Ok;
+            Report(setupWizardStep);
 
             // ---- Cast Receiver (Chromecast) repair --------------------------
             // Factory TVs can ship with the Google Cast Receiver disabled, which
             // is the usual reason casting doesn't work on a fresh-looking TV.
             // Never fatal: a failed repair must not stop provisioning.
-            var s3b = Start("Restore Google Cast Receiver");
+            var castRepairStep = Start("Restore Google Cast Receiver");
             try
             {
                 var castResult = await CastFix.RepairAsync(
                     _adb, _state.SelectedDevice.IpPort,
-                    m => { s3b.Detail = m; Report(s3b); AppLog.Write("PROVISION", m); }, ct);
+                    m => { castRepairStep.Detail = m; Report(castRepairStep); AppLog.Write("PROVISION", m); }, ct);
                 // Missing counts as Ok because there is no receiver to repair; only a receiver
                 // that is present but not enabled is a warning.
-                s3b.State = castResult.State == CastFix.CastState.Enabled
+                castRepairStep.State = castResult.State == CastFix.CastState.Enabled
                        || castResult.State == CastFix.CastState.Missing
                     ? StepState.Ok : StepState.Warn;
-                s3b.Detail = castResult.Message;
+                castRepairStep.Detail = castResult.Message;
                 AppLog.Write("PROVISION", $"Cast receiver: {castResult.State} (changed={castResult.Changed}) — {castResult.Message}");
             }
             catch (Exception rex)
             {
-                s3b.State = StepState.Warn;
-                s3b.Detail = "Could not check the Cast Receiver: " + rex.Message;
+                castRepairStep.State = StepState.Warn;
+                castRepairStep.Detail = "Could not check the Cast Receiver: " + rex.Message;
                 AppLog.Write("PROVISION", "Cast restore failed (non-fatal): " + rex.Message);
             }
-            Report(s3b);
+            Report(castRepairStep);
 
             // Reconnect — the Cast repair can drop the adb connection, and every
             // step after this point needs a live link.
@@ -268,7 +268,7 @@ public sealed class ProvisionScript
                 };
                 var friendlyName = $"{(_state.Brand == TvBrand.Tcl ? "TCL" : "Skyworth")} TV {_state.RoomNumber}" +
                     (string.IsNullOrWhiteSpace(_state.Location) ? roleSuffix : $" {_state.Location.Trim()}");
-                var s3c = Start($"Set Cast device name to \"{friendlyName}\"");
+                var castNameStep = Start($"Set Cast device name to \"{friendlyName}\"");
                 try
                 {
                     // The quoted name goes through `adb shell` and then the device shell, so
@@ -277,25 +277,25 @@ public sealed class ProvisionScript
                     await _adb.ShellAsync($"settings put global device_name {quoted}", ct);
                     // Some devices read the Bluetooth name instead — set both.
                     await _adb.ShellAsync($"settings put secure bluetooth_name {quoted}", ct);
-                    s3c.State = StepState.Ok;
-                    s3c.Detail = $"Guests will see \"{friendlyName}\" in their Cast picker.";
+                    castNameStep.State = StepState.Ok;
+                    castNameStep.Detail = $"Guests will see \"{friendlyName}\" in their Cast picker.";
                 }
                 catch (Exception ex)
                 {
-                    s3c.State = StepState.Warn;
-                    s3c.Detail = $"Could not set friendly name: {ex.Message}";
+                    castNameStep.State = StepState.Warn;
+                    castNameStep.Detail = $"Could not set friendly name: {ex.Message}";
                     AppLog.Write("PROVISION", $"Cast name set failed (non-fatal): {ex.Message}");
                 }
-                Report(s3c);
+                Report(castNameStep);
             }
 
-            var s4 = Start("Install Atrium app");
+            var installStep = Start("Install Atrium app");
             // apk is null only when the version check found the installed build current.
             if (apk is null)
             {
-                s4.State = StepState.Ok;
-                s4.Detail = "Already on the latest build — nothing to install.";
-                Report(s4);
+                installStep.State = StepState.Ok;
+                installStep.Detail = "Already on the latest build — nothing to install.";
+                Report(installStep);
             }
             else
             {
@@ -308,8 +308,8 @@ public sealed class ProvisionScript
                 if (!install.Combined.Contains("Success", StringComparison.OrdinalIgnoreCase))
                 {
                     AppLog.Write("PROVISION", $"install attempt 1 failed: {FirstLine(install.Combined)} — reconnecting for retry");
-                    s4.Detail = "First install attempt failed — if the TV is showing an \"Allow USB debugging?\" prompt, accept it with the remote (tick Always allow). Retrying…";
-                    Report(s4);
+                    installStep.Detail = "First install attempt failed — if the TV is showing an \"Allow USB debugging?\" prompt, accept it with the remote (tick Always allow). Retrying…";
+                    Report(installStep);
                     // A reconnect failure is ignored here because the retry itself shows whether
                     // the link is back.
                     try { await _adb.ConnectAsync(_state.SelectedDevice.IpPort, 3, ct); } catch { }
@@ -318,13 +318,13 @@ public sealed class ProvisionScript
                 // Two failed attempts stop the run before any device-owner change.
                 if (!install.Combined.Contains("Success", StringComparison.OrdinalIgnoreCase))
                 {
-                    s4.State = StepState.Failed;
-                    s4.Detail = $"APK install failed. {FirstLine(install.Combined)}";
-                    Report(s4);
-                    return Fail(steps, s4.Detail);
+                    installStep.State = StepState.Failed;
+                    installStep.Detail = $"APK install failed. {FirstLine(install.Combined)}";
+                    Report(installStep);
+                    return Fail(steps, installStep.Detail);
                 }
-                s4.State = StepState.Ok;
-                Report(s4);
+                installStep.State = StepState.Ok;
+                Report(installStep);
             }
 
             // --- Save WiFi to the TV NOW, while we can still guarantee a live ADB link. ---
@@ -336,7 +336,7 @@ public sealed class ProvisionScript
                 && !string.IsNullOrWhiteSpace(_state.WifiSsid)
                 && !string.IsNullOrWhiteSpace(_state.WifiPassword))
             {
-                var s3c = Start("Save WiFi to the TV (before lockdown)");
+                var wifiSaveStep = Start("Save WiFi to the TV (before lockdown)");
                 try
                 {
                     await _adb.ShellAsync("svc wifi enable", ct, TimeSpan.FromSeconds(5));
@@ -379,16 +379,16 @@ public sealed class ProvisionScript
                     // Stdout only: an error printed to stderr that echoes the SSID must not count
                     // as a saved network.
                     var found = list.Stdout.Contains(_state.WifiSsid, StringComparison.Ordinal);
-                    s3c.State = found ? StepState.Ok : StepState.Warn;
-                    s3c.Detail = found
+                    wifiSaveStep.State = found ? StepState.Ok : StepState.Warn;
+                    wifiSaveStep.Detail = found
                         ? $"WiFi \"{_state.WifiSsid}\" saved before lockdown — the TV should stay connected."
                         : "WiFi didn't confirm as saved yet — it is re-written and verified again after lockdown.";
                 }
                 catch (Exception ex)
                 {
                     AppLog.Write("PROVISION", $"pre-lockdown WiFi save failed (non-fatal): {ex.Message}");
-                    s3c.State = StepState.Warn;
-                    s3c.Detail = "Couldn't pre-save WiFi — it is re-written after lockdown.";
+                    wifiSaveStep.State = StepState.Warn;
+                    wifiSaveStep.Detail = "Couldn't pre-save WiFi — it is re-written after lockdown.";
                 }
 
                 // connect-network can drop the adb session; re-establish it
@@ -403,19 +403,19 @@ public sealed class ProvisionScript
                         ? "adb link re-established after the WiFi step"
                         : $"adb link NOT re-established after the WiFi step ({reconnect.Status}) — later steps may fail");
                     // Only an Ok result is downgraded. A warning already set keeps its own detail.
-                    if (!reconnect.Success && s3c.State == StepState.Ok)
+                    if (!reconnect.Success && wifiSaveStep.State == StepState.Ok)
                     {
-                        s3c.State = StepState.Warn;
-                        s3c.Detail += " The TV dropped off adb while reconnecting to WiFi; it may have taken a new IP address.";
+                        wifiSaveStep.State = StepState.Warn;
+                        wifiSaveStep.Detail += " The TV dropped off adb while reconnecting to WiFi; it may have taken a new IP address.";
                     }
                 }
                 catch (Exception ex)
                 {
                     AppLog.Write("PROVISION", $"post-WiFi reconnect failed (non-fatal): {ex.Message}");
                 }
-                Report(s3c);
+                Report(wifiSaveStep);
             }
-            var s5 = Start("Set Atrium as Device Owner");
+            var ownerStep = Start("Set Atrium as Device Owner");
             // Idempotent shortcut — if Atrium is already device owner from a
             // previous provisioning pass, skip the whole clear-then-set dance.
             // Clearing GMS while a device owner is already set can wedge the OS
@@ -423,8 +423,8 @@ public sealed class ProvisionScript
             var alreadyOwner = await IsDeviceOwnerAppAsync(ct);
             if (alreadyOwner)
             {
-                s5.State = StepState.Ok;
-                s5.Detail = "Already device owner — skipped.";
+                ownerStep.State = StepState.Ok;
+                ownerStep.Detail = "Already device owner — skipped.";
             }
             else
             {
@@ -440,7 +440,7 @@ public sealed class ProvisionScript
                 // timeout allows for slow panels applying device policy.
                 if (combined.Contains("Success", StringComparison.OrdinalIgnoreCase))
                 {
-                    s5.State = StepState.Ok;
+                    ownerStep.State = StepState.Ok;
                 }
                 else if (IsAlreadyOwnerError(combined))
                 {
@@ -449,26 +449,26 @@ public sealed class ProvisionScript
                     // check above slips through (e.g. transient state right after a
                     // reboot). Treat that explicit error as success too; we then
                     // verify again at the very end before declaring provisioning done.
-                    s5.State = StepState.Ok;
-                    s5.Detail = "Already device owner (detected via set-device-owner reject) — skipped.";
+                    ownerStep.State = StepState.Ok;
+                    ownerStep.Detail = "Already device owner (detected via set-device-owner reject) — skipped.";
                     AppLog.Write("PROVISION", "Treating set-device-owner error as 'already owner' and continuing");
                 }
                 else
                 {
-                    s5.State = StepState.Failed;
-                    s5.Detail = "Device owner could not be set. This usually means a Google account is signed in. Factory-reset the TV (Settings > Device Preferences > Reset) and run this wizard again.";
-                    Report(s5);
-                    return Fail(steps, s5.Detail);
+                    ownerStep.State = StepState.Failed;
+                    ownerStep.Detail = "Device owner could not be set. This usually means a Google account is signed in. Factory-reset the TV (Settings > Device Preferences > Reset) and run this wizard again.";
+                    Report(ownerStep);
+                    return Fail(steps, ownerStep.Detail);
                 }
             }
-            Report(s5);
+            Report(ownerStep);
 
             // Give the device-policy change time to settle, then reconnect, since the link can
             // drop after ownership changes.
             await Task.Delay(TimeSpan.FromSeconds(4), ct);
             await _adb.ConnectAsync(_state.SelectedDevice.IpPort, attempts: 3, ct: ct);
 
-            var s6 = Start("Set Atrium as the home launcher");
+            var launcherStep = Start("Set Atrium as the home launcher");
             await _adb.ShellAsync($"cmd package set-home-activity {MainActivity}", ct);
 
             // Disable competing launchers as belt-and-braces. Each call tolerated failure
@@ -516,7 +516,7 @@ public sealed class ProvisionScript
                         await _adb.ShellAsync(
                             "am force-stop com.google.android.marvin.talkback", ct);
                         AppLog.Write("PROVISION", "screen reader was on ('" + services + "'), switched off");
-                        s6.Detail = "A screen reader (TalkBack) was on - switched it off.";
+                        launcherStep.Detail = "A screen reader (TalkBack) was on - switched it off.";
                     }
                 }
             }
@@ -532,7 +532,7 @@ public sealed class ProvisionScript
                 // Any readback other than exactly "1", including an empty one, is reported on the
                 // launcher step but does not fail it.
                 if (verify.Stdout.Trim() != "1")
-                    s6.Detail = (s6.Detail + $" Could not switch off automatic Android updates (read back '{verify.Stdout.Trim()}').").Trim();
+                    launcherStep.Detail = (launcherStep.Detail + $" Could not switch off automatic Android updates (read back '{verify.Stdout.Trim()}').").Trim();
             }
             catch (Exception ex) { AppLog.Write("PROVISION", $"ota setting failed (non-fatal): {ex.Message}"); }
 
@@ -559,19 +559,19 @@ public sealed class ProvisionScript
                 AppLog.Write("PROVISION", "remote-management grants: " +
                     (missed.Length == 0 ? "all granted" : "NOT granted: " + string.Join(", ", missed)));
                 if (missed.Length != 0)
-                    s6.Detail = (s6.Detail + " Remote-management permissions refused: " +
+                    launcherStep.Detail = (launcherStep.Detail + " Remote-management permissions refused: " +
                         string.Join(", ", missed) + ".").Trim();
             }
             catch (Exception ex) { AppLog.Write("PROVISION", "remote-management grants failed (non-fatal): " + ex.Message); }
 
             // The launcher step is always Ok here. Refused grants and update settings show up only
             // in its detail, and the final verification decides the outcome.
-            s6.State = StepState.Ok;
-            Report(s6);
+            launcherStep.State = StepState.Ok;
+            Report(launcherStep);
 
             // GET_USAGE_STATS is an appop, not a runtime permission, so it is set
             // with `appops set` in every addressing form and then read back.
-            var s6b = Start("Grant usage-access permission (app tracking)");
+            var usageAccessStep = Start("Grant usage-access permission (app tracking)");
             try
             {
                 // Three addressing forms are sent because panels accept different ones. Only the
@@ -585,49 +585,49 @@ public sealed class ProvisionScript
                 var verify = await _adb.ShellAsync($"appops get {Package} GET_USAGE_STATS", ct);
                 // A readback containing "allow" anywhere, in any case, counts as granted.
                 var granted = verify.Combined.Contains("allow", StringComparison.OrdinalIgnoreCase);
-                s6b.State = granted ? StepState.Ok : StepState.Warn;
-                s6b.Detail = granted
+                usageAccessStep.State = granted ? StepState.Ok : StepState.Warn;
+                usageAccessStep.Detail = granted
                     ? "Usage access granted."
                     : "This panel refused the usage-access permission. The TV will work, but the portal cannot show which app a guest is watching and App Usage stays empty for this room. Grant it on the TV under Settings > Apps > Special access > Usage access, then re-run.";
                 AppLog.Write("PROVISION", $"Usage access: granted={granted} — readback: {verify.Combined.Trim()}");
             }
             catch (Exception ex)
             {
-                s6b.State = StepState.Warn;
-                s6b.Detail = "Could not confirm usage access: " + ex.Message;
+                usageAccessStep.State = StepState.Warn;
+                usageAccessStep.Detail = "Could not confirm usage access: " + ex.Message;
                 AppLog.Write("PROVISION", "Usage access check failed (non-fatal): " + ex.Message);
             }
-            Report(s6b);
+            Report(usageAccessStep);
 
-            var s7 = Start($"Configure {_state.Brand} TV settings (sleep, HDMI-CEC, power)");
+            var tvSettingsStep = Start($"Configure {_state.Brand} TV settings (sleep, HDMI-CEC, power)");
             await ConfigureTvSettingsAsync(_state.Brand, ct);
-            s7.State = StepState.Ok;
-            Report(s7);
+            tvSettingsStep.State = StepState.Ok;
+            Report(tvSettingsStep);
 
             // --- Sharpen the display --------------------------------------------------
             // If the UI renders below the panel's native resolution (capped at 1080p),
             // raise it to match and pick the nearest standard density so the layout
             // stays the same while text gets sharper.
-            var s7c = Start("Sharpen display (match UI resolution to panel)");
-            try { var (sharpState, sharpDetail) = await ApplyDisplayFixAsync(ct); s7c.State = sharpState; s7c.Detail = sharpDetail; }
-            catch (Exception ex) { s7c.State = StepState.Warn; s7c.Detail = "Display check skipped: " + ex.Message; }
-            Report(s7c);
+            var displayStep = Start("Sharpen display (match UI resolution to panel)");
+            try { var (sharpState, sharpDetail) = await ApplyDisplayFixAsync(ct); displayStep.State = sharpState; displayStep.Detail = sharpDetail; }
+            catch (Exception ex) { displayStep.State = StepState.Warn; displayStep.Detail = "Display check skipped: " + ex.Message; }
+            Report(displayStep);
 
             // Ensure adbd comes back up after every reboot — without this,
             // a power cut mid-install would orphan the TV until someone
             // re-ran the wizard by hand.
-            var s8 = Start("Keep Network ADB on after reboot");
+            var networkAdbStep = Start("Keep Network ADB on after reboot");
             // persist.* properties survive a reboot. Port 5555 is the one this tool connects to
             // after the reboot.
             await _adb.ShellAsync("setprop persist.adb.tcp.port 5555", ct);
-            s8.State = StepState.Ok;
-            Report(s8);
+            networkAdbStep.State = StepState.Ok;
+            Report(networkAdbStep);
 
             // The broadcast needs at least a room or a customer. The URL, room and customer extras
             // are each sent only when present.
             if (!string.IsNullOrWhiteSpace(_state.RoomNumber) || !string.IsNullOrWhiteSpace(_state.CustomerId))
             {
-                var s9 = Start(string.IsNullOrWhiteSpace(_state.RoomNumber)
+                var roomStep = Start(string.IsNullOrWhiteSpace(_state.RoomNumber)
                     ? $"Link TV to customer {_state.CustomerName}"
                     : $"Set room {_state.RoomNumber}{(string.IsNullOrWhiteSpace(_state.CustomerName) ? "" : $" ({_state.CustomerName})")}");
                 var extras = new List<string>();
@@ -638,8 +638,8 @@ public sealed class ProvisionScript
                 if (!string.IsNullOrWhiteSpace(_state.CustomerId))
                     extras.Add($"--es customer {EscapeShellArg(_state.CustomerId)}");
                 await _adb.ShellAsync($"am broadcast -a co.za.ixrofen.SET_CAST {string.Join(' ', extras)}", ct);
-                s9.State = StepState.Ok;
-                Report(s9);
+                roomStep.State = StepState.Ok;
+                Report(roomStep);
             }
 
             // --- Pre-register the TV with the portal BEFORE rebooting it ---
@@ -654,7 +654,7 @@ public sealed class ProvisionScript
             if (!string.IsNullOrWhiteSpace(_state.CustomerId)
                 && !string.IsNullOrWhiteSpace(_state.RoomNumber))
             {
-                var s9z = Start("Pre-register TV with the portal (skips QR pairing)");
+                var preRegisterStep = Start("Pre-register TV with the portal (skips QR pairing)");
                 try
                 {
                     var hw = await HardwareId.ReadDetailedAsync(_adb, ct);
@@ -664,8 +664,8 @@ public sealed class ProvisionScript
                     // stays empty, and both the ID check and the online check are skipped later.
                     if (string.IsNullOrWhiteSpace(hw.Hwid))
                     {
-                        s9z.State = StepState.Warn;
-                        s9z.Detail = "Could not read the TV's hardware ID — QR pairing will still appear on first boot.";
+                        preRegisterStep.State = StepState.Warn;
+                        preRegisterStep.Detail = "Could not read the TV's hardware ID — QR pairing will still appear on first boot.";
                     }
                     else
                     {
@@ -679,10 +679,10 @@ public sealed class ProvisionScript
                             " Couldn't read the TV's own device ID, so this used a fallback ID that the TV may not match — the wizard checks and repairs it before the reboot.";
                         // A registration that succeeded on a fallback ID is still a warning,
                         // because the TV may report a different ID after boot.
-                        s9z.State = regResult.Ok
+                        preRegisterStep.State = regResult.Ok
                             ? (hw.IsAppScoped ? StepState.Ok : StepState.Warn)
                             : StepState.Warn;
-                        s9z.Detail = regResult.Ok && !hw.IsAppScoped
+                        preRegisterStep.Detail = regResult.Ok && !hw.IsAppScoped
                             ? regResult.Message + fallbackIdNote
                             : regResult.Message;
                         // Adopt the canonical customer name the portal returned.
@@ -693,21 +693,21 @@ public sealed class ProvisionScript
                 catch (Exception ex)
                 {
                     AppLog.Write("REGISTER", $"Pre-register failed: {ex.GetType().Name}: {ex.Message}");
-                    s9z.State = StepState.Warn;
-                    s9z.Detail = "Couldn't reach the portal to pre-register — QR pairing will still appear on first boot. Detail: " + ex.Message;
+                    preRegisterStep.State = StepState.Warn;
+                    preRegisterStep.Detail = "Couldn't reach the portal to pre-register — QR pairing will still appear on first boot. Detail: " + ex.Message;
                 }
-                Report(s9z);
+                Report(preRegisterStep);
             }
 
             // Bounce the kiosk so it re-reads SharedPreferences and renders.
             await _adb.ShellAsync($"am force-stop {Package}", ct);
             await Task.Delay(TimeSpan.FromMilliseconds(500), ct);
 
-            var s10 = Start("Launch Atrium app");
-            await LaunchAppAsync(s10, ct);
-            Report(s10);
+            var launchStep = Start("Launch Atrium app");
+            await LaunchAppAsync(launchStep, ct);
+            Report(launchStep);
 
-            var s11 = Start("Verify provisioning");
+            var verifyStep = Start("Verify provisioning");
             await Task.Delay(TimeSpan.FromSeconds(3), ct);
             // Reconnect first: the link may have dropped during the earlier steps,
             // and a transient offline state here would falsely report failure.
@@ -740,38 +740,38 @@ public sealed class ProvisionScript
 
             if (ownerOk && homeOk)
             {
-                s11.State = StepState.Ok;
-                s11.Detail = "Device owner ✓  Home launcher ✓";
-                Report(s11);
+                verifyStep.State = StepState.Ok;
+                verifyStep.Detail = "Device owner ✓  Home launcher ✓";
+                Report(verifyStep);
 
                 // --- Now that the TV is fully configured, make casting ACTUALLY work. ---
                 //
                 // Every prerequisite of the Cast framework is now in place — package
                 // enabled, device owner, home launcher, WiFi saved — so the repair can
                 // report honestly whether the receiver is enabled.
-                var s11a = Start("Check casting works");
+                var castCheckStep = Start("Check casting works");
                 try
                 {
                     var castResult = await CastFix.RepairAsync(
                         _adb, _state.SelectedDevice.IpPort,
-                        m => { s11a.Detail = m; Report(s11a); AppLog.Write("PROVISION", m); }, ct,
+                        m => { castCheckStep.Detail = m; Report(castCheckStep); AppLog.Write("PROVISION", m); }, ct,
                         quick: _askOperator is not null);
-                    s11a.State = castResult.State == CastFix.CastState.Enabled
+                    castCheckStep.State = castResult.State == CastFix.CastState.Enabled
                            || castResult.State == CastFix.CastState.Missing
                         ? StepState.Ok : StepState.Warn;
-                    s11a.Detail = castResult.Message;
+                    castCheckStep.Detail = castResult.Message;
                     AppLog.Write("PROVISION", $"Cast final check: {castResult.State} (changed={castResult.Changed}) — {castResult.Message}");
                 }
                 catch (Exception ex)
                 {
-                    s11a.State = StepState.Warn;
-                    s11a.Detail = "Couldn't verify casting: " + ex.Message;
+                    castCheckStep.State = StepState.Warn;
+                    castCheckStep.Detail = "Couldn't verify casting: " + ex.Message;
                     AppLog.Write("PROVISION", "Cast final check failed (non-fatal): " + ex.Message);
                 }
             // Last chance: open the Cast app's settings screen on the TV and ask
             // the operator to press Enable with the remote, then check again.
             // Asked at most twice; skipping leaves the TV as provisioning left it.
-            if (s11a.State == StepState.Warn && _askOperator is not null)
+            if (castCheckStep.State == StepState.Warn && _askOperator is not null)
             {
                 // Each pass re-opens the app-details screen, since the previous press may have
                 // moved focus or closed it.
@@ -796,11 +796,11 @@ public sealed class ProvisionScript
                     AppLog.Write("PROVISION", $"Manual cast enable attempt {pressAttempt}: {castNow}");
                     if (castNow == CastFix.CastState.Enabled)
                     {
-                        s11a.State = StepState.Ok;
-                        s11a.Detail = "Cast receiver enabled by hand on the TV. The reboot below makes it start advertising.";
+                        castCheckStep.State = StepState.Ok;
+                        castCheckStep.Detail = "Cast receiver enabled by hand on the TV. The reboot below makes it start advertising.";
                         break;
                     }
-                    s11a.Detail = pressAttempt == 1
+                    castCheckStep.Detail = pressAttempt == 1
                         ? "Still disabled — the press may not have landed. Try once more."
                         : "Still disabled after two tries. This panel's firmware is refusing to enable the Cast receiver.";
                 }
@@ -809,7 +809,7 @@ public sealed class ProvisionScript
                 await _adb.ShellAsync("input keyevent 4", ct);
                 await _adb.ShellAsync($"monkey -p {Package} -c android.intent.category.LAUNCHER 1", ct);
             }
-            Report(s11a);
+            Report(castCheckStep);
 
                 // Persist WiFi credentials so the kiosk reconnects without re-entry
                 // after a power cycle. The shell UID can save them directly through
@@ -826,7 +826,7 @@ public sealed class ProvisionScript
                 }
                 else if (!string.IsNullOrWhiteSpace(_state.WifiSsid) && !string.IsNullOrWhiteSpace(_state.WifiPassword))
                 {
-                    var s11b = Start($"Persist WiFi credentials ({_state.WifiSsid})");
+                    var wifiPersistStep = Start($"Persist WiFi credentials ({_state.WifiSsid})");
                     try
                     {
                         await _adb.ShellAsync("svc wifi enable", ct, TimeSpan.FromSeconds(5));
@@ -850,22 +850,22 @@ public sealed class ProvisionScript
 
                         if (verify.Stdout.Contains(_state.WifiSsid, StringComparison.Ordinal))
                         {
-                            s11b.State = StepState.Ok;
-                            s11b.Detail = $"WiFi credentials for {_state.WifiSsid} persisted and verified at system level.";
+                            wifiPersistStep.State = StepState.Ok;
+                            wifiPersistStep.Detail = $"WiFi credentials for {_state.WifiSsid} persisted and verified at system level.";
                         }
                         else
                         {
-                            s11b.State = StepState.Warn;
-                            s11b.Detail = $"WiFi credentials reported saved but \"{_state.WifiSsid}\" did not appear in the persisted network list afterwards. After provisioning completes, set the WiFi password manually on the TV (Settings → Network → Wi-Fi → choose the network → enter password). The TV will then come up online on every reboot.";
+                            wifiPersistStep.State = StepState.Warn;
+                            wifiPersistStep.Detail = $"WiFi credentials reported saved but \"{_state.WifiSsid}\" did not appear in the persisted network list afterwards. After provisioning completes, set the WiFi password manually on the TV (Settings → Network → Wi-Fi → choose the network → enter password). The TV will then come up online on every reboot.";
                         }
                     }
                     catch (Exception ex)
                     {
                         AppLog.Write("PROVISION", $"WiFi persist failed (non-fatal): {ex.Message}");
-                        s11b.State = StepState.Warn;
-                        s11b.Detail = "Couldn't persist WiFi credentials — set them manually on the TV (Settings → Network → Wi-Fi) after the wizard completes. Detail: " + ex.Message;
+                        wifiPersistStep.State = StepState.Warn;
+                        wifiPersistStep.Detail = "Couldn't persist WiFi credentials — set them manually on the TV (Settings → Network → Wi-Fi) after the wizard completes. Detail: " + ex.Message;
                     }
-                    Report(s11b);
+                    Report(wifiPersistStep);
                 }
 
                 // ---- Bind the TV to its own, correctly identified, ID --------
@@ -923,34 +923,34 @@ public sealed class ProvisionScript
                 }
 
                 // Final step — reboot the TV so it boots cleanly under device policy.
-                var s11c = Start("Reboot the TV (final clean-up)");
+                var rebootStep = Start("Reboot the TV (final clean-up)");
                 try
                 {
                     AppLog.Write("PROVISION", "Issuing adb reboot");
                     // RunTargetedAsync, not ShellAsync, is used here, with a short 5 s timeout
                     // because the link drops as the TV goes down.
                     await _adb.RunTargetedAsync("reboot", ct, TimeSpan.FromSeconds(5));
-                    s11c.State = StepState.Ok;
-                    s11c.Detail = "TV is rebooting. It will come back up in ~30 s on the Atrium home screen.";
+                    rebootStep.State = StepState.Ok;
+                    rebootStep.Detail = "TV is rebooting. It will come back up in ~30 s on the Atrium home screen.";
                 }
                 catch (Exception ex)
                 {
                     AppLog.Write("PROVISION", $"Reboot adb call failed: {ex.Message}");
-                    s11c.State = StepState.Warn;
-                    s11c.Detail = "Couldn't send reboot command. The TV is still fully provisioned — you can power-cycle it manually if it stays on a black screen.";
+                    rebootStep.State = StepState.Warn;
+                    rebootStep.Detail = "Couldn't send reboot command. The TV is still fully provisioned — you can power-cycle it manually if it stays on a black screen.";
                 }
-                Report(s11c);
+                Report(rebootStep);
 
                 // Don't declare success until the kiosk has actually come back online
                 // on the registered hwid.
                 if (!string.IsNullOrWhiteSpace(registeredHwid))
                 {
-                    var s11d = Start("Verify TV is online with the portal");
+                    var onlineStep = Start("Verify TV is online with the portal");
                     var verify = await VerifyOnlineAsync(
                         registeredHwid, registeredHwidWasAppScoped, TimeSpan.FromSeconds(90), ct);
-                    s11d.State = verify.State;
-                    s11d.Detail = verify.Detail;
-                    Report(s11d);
+                    onlineStep.State = verify.State;
+                    onlineStep.Detail = verify.Detail;
+                    Report(onlineStep);
                     // Only a Failed online check fails the run. A TV with no pre-registration
                     // succeeds without this wait.
                     if (verify.State == StepState.Failed)
@@ -962,9 +962,9 @@ public sealed class ProvisionScript
 
             // Reached only when device owner or home launcher did not verify. Nothing after the
             // verification ran.
-            s11.State = StepState.Failed;
-            s11.Detail = $"Device owner: {(ownerOk ? "OK" : "NOT SET")}  Home launcher: {(homeOk ? "OK" : "NOT SET")}";
-            Report(s11);
+            verifyStep.State = StepState.Failed;
+            verifyStep.Detail = $"Device owner: {(ownerOk ? "OK" : "NOT SET")}  Home launcher: {(homeOk ? "OK" : "NOT SET")}";
+            Report(verifyStep);
             var reason = BuildPartialFailureMessage(ownerOk, homeOk);
             AppLog.Write("PROVISION", $"Verify failed: ownerOk={ownerOk} homeOk={homeOk}");
             return Fail(steps, reason);
