@@ -275,7 +275,7 @@ public static class CastFix
         }
 
         if (xml is null || !xml.Contains("<node"))
-            return new AppInfoScreen(Array.Empty<string>(), null, null, Raw: false);
+            return new AppInfoScreen(Array.Empty<string>(), null, null, Readable: false);
 
         var rows = new List<string>();       // visible labels, document order, deduped consecutively
         string? pkg = null;
@@ -307,7 +307,7 @@ public static class CastFix
             if (seenFocus && focusedRow < 0) focusedRow = rows.Count - 1;
         }
 
-        return new AppInfoScreen(rows, focusedRow >= 0 ? rows[focusedRow] : null, pkg, Raw: true);
+        return new AppInfoScreen(rows, focusedRow >= 0 ? rows[focusedRow] : null, pkg, Readable: true);
     }
 
     /// <summary>
@@ -335,7 +335,7 @@ public static class CastFix
     /// <param name="Rows">Visible labels in document order of the dump.</param>
     /// <param name="Focused">The row that held focus, or null when nothing was marked.</param>
     /// <param name="Pkg">The package of the WINDOW THAT WAS DUMPED (first node that has one) — the kiosk's when it took the screen back.</param>
-    public sealed record AppInfoScreen(IReadOnlyList<string> Rows, string? Focused, string? Pkg, bool Raw)
+    public sealed record AppInfoScreen(IReadOnlyList<string> Rows, string? Focused, string? Pkg, bool Readable)
     {
         /// <summary>
         /// Row index of "Enable", or -1 when the dump has no such row.
@@ -384,7 +384,7 @@ public static class CastFix
         /// <summary>One operator-readable line describing what the dump showed.</summary>
         public string Describe()
         {
-            if (!Raw) return "App-info screen: could not read the UI (uiautomator dump gave nothing).";
+            if (!Readable) return "App-info screen: could not read the UI (uiautomator dump gave nothing).";
             // Checked before the rows, because a dump of the kiosk has no App-info rows to report.
             if (Pkg == Kiosk)
                 return "App-info screen: the kiosk had taken the screen back before the dump.";
