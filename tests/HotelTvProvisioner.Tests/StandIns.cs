@@ -25,9 +25,10 @@ public sealed class StandIns : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        foreach (var file in Directory.GetFiles(Path.Combine(Repo, "stubs", "Portal", "data"), "*", SearchOption.AllDirectories))
+        var source = Path.Combine(Repo, "stubs", "Portal", "data");
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
-            var copy = Path.Combine(DataDir, Path.GetRelativePath(Path.Combine(Repo, "stubs", "Portal", "data"), file));
+            var copy = Path.Combine(DataDir, Path.GetRelativePath(source, file));
             Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
             File.Copy(file, copy);
         }
